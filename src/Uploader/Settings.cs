@@ -93,3 +93,13 @@ namespace NorvaRo
 		private static readonly object Gate = new object();
 	}
 }
+
+namespace NorvaRo
+{
+	/// <summary>One Steam account's link to the lap site.</summary>
+	public sealed class Account
+	{
+		/// <summary>The site key, as Secret.Protect stores it.</summary>
+		public string Key { get; set; }
+	}
+}
