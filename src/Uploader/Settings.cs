@@ -92,10 +92,7 @@ namespace NorvaRo
 
 		private static readonly object Gate = new object();
 	}
-}
 
-namespace NorvaRo
-{
 	/// <summary>One Steam account's link to the lap site.</summary>
 	public sealed class Account
 	{
