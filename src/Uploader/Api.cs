@@ -50,7 +50,6 @@ namespace NorvaRo
 			var req = (HttpWebRequest)WebRequest.Create(url);
 			req.Method = "POST";
 			req.ContentType = "application/json";
-			req.UserAgent = AppInfo.Name + "/" + AppInfo.Version;
 			if (key != null) req.Headers[HttpRequestHeader.Authorization] = "Bearer " + key;
 			byte[] data = Encoding.UTF8.GetBytes(Json.Write(body));
 			using (Stream s = req.GetRequestStream()) s.Write(data, 0, data.Length);

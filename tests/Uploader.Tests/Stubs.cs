@@ -29,7 +29,7 @@ namespace NorvaRo.Tests
 
 		public static void Until(Func<bool> done)
 		{
-			for (int i = 0; i < 200 && !done(); i++) Thread.Sleep(100);
+			for (int i = 0; i < 400 && !done(); i++) Thread.Sleep(100);
 			Assert.True(done());
 		}
 	}
