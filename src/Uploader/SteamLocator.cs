@@ -150,16 +150,16 @@ namespace NorvaRo
 			{
 				try
 				{
-					string common = Path.Combine(lib, "steamapps");
-					string manifest = Path.Combine(common, "appmanifest_" + LmuAppId + ".acf");
+					string steamapps = Path.Combine(lib, "steamapps");
+					string manifest = Path.Combine(steamapps, "appmanifest_" + LmuAppId + ".acf");
 					string dir = null;
 					if (File.Exists(manifest))
 					{
 						string installdir = VdfValue(File.ReadAllText(manifest), "installdir");
 						if (!string.IsNullOrEmpty(installdir))
-							dir = Path.Combine(common, "common", installdir);
+							dir = Path.Combine(steamapps, "common", installdir);
 					}
-					if (dir == null) dir = Path.Combine(common, "common", "Le Mans Ultimate");
+					if (dir == null) dir = Path.Combine(steamapps, "common", "Le Mans Ultimate");
 					if (Directory.Exists(dir)) return dir;
 				}
 				catch { /* try the next library */ }
