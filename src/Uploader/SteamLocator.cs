@@ -109,7 +109,7 @@ namespace NorvaRo
 					result[m.Groups[1].Value] = new LoginUser
 					{
 						Persona = VdfValue(body, "PersonaName"),
-						MostRecent = VdfValue(body, "MostRecent") == "1" || VdfValue(body, "mostrecent") == "1",
+						MostRecent = VdfValue(body, "MostRecent") == "1",
 					};
 				}
 			}
