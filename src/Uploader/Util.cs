@@ -248,7 +248,7 @@ namespace NorvaRo
 				Type lt = lnk.GetType();
 				lt.InvokeMember("TargetPath", System.Reflection.BindingFlags.SetProperty, null, lnk, new object[] { InstalledExe });
 				lt.InvokeMember("WorkingDirectory", System.Reflection.BindingFlags.SetProperty, null, lnk, new object[] { InstallDir });
-				lt.InvokeMember("Description", System.Reflection.BindingFlags.SetProperty, null, lnk, new object[] { "Uploads your Le Mans Ultimate laps to " + "laps.example" });
+				lt.InvokeMember("Description", System.Reflection.BindingFlags.SetProperty, null, lnk, new object[] { "Uploads your Le Mans Ultimate laps to laps.example" });
 				lt.InvokeMember("Save", System.Reflection.BindingFlags.InvokeMethod, null, lnk, null);
 			}
 			catch (Exception e) { Log.Debug("Shortcut not created: " + e.Message); }
